@@ -18,11 +18,13 @@ namespace LCToLVCSharp
         {
             if (server.IsConnected)
             {
-                // leaveOpen is true so disposing the writer does not close the pipe, which must
-                // stay open for further requests.
-                using (BinaryWriter writer = new BinaryWriter(server, System.Text.Encoding.Unicode, true))
+                // Disposing the writer flushes the pipe, which throws if StopServer closed it, so
+                // the try covers the using too.
+                try
                 {
-                    try
+                    // leaveOpen is true so disposing the writer does not close the pipe, which must
+                    // stay open for further requests.
+                    using (BinaryWriter writer = new BinaryWriter(server, System.Text.Encoding.Unicode, true))
                     {
                         // The prefix is the character count, matching how ProcessPipe reads
                         // requests, not the byte length written below.
@@ -30,14 +32,14 @@ namespace LCToLVCSharp
                         writer.Write(System.Text.Encoding.Unicode.GetBytes(pwszResponse));
                         writer.Flush();
                     }
-                    catch (Exception ex)
+                }
+                catch (Exception ex)
+                {
+                    if (showExceptionMsgs)
                     {
-                        if (showExceptionMsgs)
-                        {
-                            MessageBox.Show("iViewSysAPIRespW() write err - " + ex.ToString());
-                        }
-
+                        MessageBox.Show("iViewSysAPIRespW() write err - " + ex.ToString());
                     }
+
                 }
                 try
                 {
