@@ -38,8 +38,7 @@ namespace LCToLVCSharp.Tests
                 try
                 {
                     client = new LabViewPipeClient(500);
-                    LabViewPipeClient connected = client;
-                    reply = Bounded(() => connected.Ask(request));
+                    reply = Bounded(() => client.Ask(request));
                     return client;
                 }
                 catch (Exception) when (DateTime.UtcNow < deadline)
