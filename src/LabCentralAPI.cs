@@ -53,10 +53,10 @@ namespace LCToLVCSharp
                         MessageBox.Show("iViewSysAPIRespW() write err 2 - " + ex.ToString());
                     }
                 }
-                // Cleared even if the write failed, so the read loop never stays blocked on a lost
-                // reply.
-                waitingForLVResponse = false;
             }
+            // Cleared even if the write failed or the pipe is no longer connected, so the read
+            // loop never stays blocked on a lost reply.
+            waitingForLVResponse = false;
         }
         // Create a pipe and listen for incoming LV connection
         // Only one LV connection currently supported
@@ -169,6 +169,9 @@ namespace LCToLVCSharp
             }
             catch (Exception ex)
             {
+                // No reply will come for a request whose handler threw or was missing, so the next
+                // connection must not wait for one.
+                waitingForLVResponse = false;
                 if (showExceptionMsgs)
                 {
                     MessageBox.Show("ReadPipe() e = " + ex.ToString());

@@ -27,11 +27,16 @@ namespace LCToLVCSharp
 
         public string Ask(string request)
         {
+            Send(request);
+            return ReadReply();
+        }
+
+        public void Send(string request)
+        {
             WriteCount(request.Length);
             byte[] bytes = Encoding.Unicode.GetBytes(request);
             pipe.Write(bytes, 0, bytes.Length);
             pipe.Flush();
-            return ReadReply();
         }
 
         // Throws EndOfStreamException when the server ends the connection

@@ -12,10 +12,20 @@ namespace LCToLVCSharp.Tests
     {
         private readonly LabCentralAPI api = new LabCentralAPI();
         private readonly iViewSysAPIMsgWHandler host;
+        // When set, the host hands the next request to the test instead of answering it
+        private volatile TaskCompletionSource<string> held;
 
         public LabCentralAPITests()
         {
-            host = msg => api.iViewSysAPIRespW("echo:" + msg);
+            host = msg =>
+            {
+                if (held != null)
+                {
+                    held.SetResult(msg);
+                    return;
+                }
+                api.iViewSysAPIRespW("echo:" + msg);
+            };
             LabCentralAPI.lc_iViewSysAPIMsgW += host;
         }
 
@@ -73,7 +83,7 @@ namespace LCToLVCSharp.Tests
         }
 
         [Fact]
-        public void BadLength_ClientIsDroppedAndNextClientServed()
+        public void BadLengthOrNoHandler_ClientIsDroppedAndNextClientServed()
         {
             string reply;
             using (LabViewPipeClient bad = StartConnectAndAsk("before", out reply))
@@ -81,9 +91,16 @@ namespace LCToLVCSharp.Tests
                 bad.WriteCount(-1);
                 Assert.Throws<EndOfStreamException>(() => Bounded(bad.ReadReply));
             }
-            using (StartConnectAndAsk("after", out reply))
+            using (LabViewPipeClient unheard = StartConnectAndAsk("after", out reply))
             {
                 Assert.Equal("echo:after", reply);
+                LabCentralAPI.lc_iViewSysAPIMsgW -= host;
+                Assert.Throws<EndOfStreamException>(() => Bounded(() => unheard.Ask("unheard")));
+                LabCentralAPI.lc_iViewSysAPIMsgW += host;
+            }
+            using (StartConnectAndAsk("last", out reply))
+            {
+                Assert.Equal("echo:last", reply);
             }
         }
 
@@ -97,9 +114,20 @@ namespace LCToLVCSharp.Tests
                 Assert.Throws<EndOfStreamException>(() => Bounded(client.ReadReply));
             }
             Assert.Throws<TimeoutException>(() => new LabViewPipeClient(500));
-            using (StartConnectAndAsk("again", out reply))
+            using (LabViewPipeClient client = StartConnectAndAsk("again", out reply))
             {
                 Assert.Equal("echo:again", reply);
+                // Stopped while a request waits for the host, which then answers
+                held = new TaskCompletionSource<string>();
+                client.Send("pending");
+                Assert.Equal("pending", Bounded(() => held.Task.Result));
+                held = null;
+                api.StopServer();
+                api.iViewSysAPIRespW("late");
+            }
+            using (StartConnectAndAsk("third", out reply))
+            {
+                Assert.Equal("echo:third", reply);
             }
         }
     }
