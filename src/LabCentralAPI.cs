@@ -64,8 +64,8 @@ namespace LCToLVCSharp
             if (!threadActive)
             {
                 threadActive = true;
+                killThread = false;
                 Task.Factory.StartNew(() => {
-                    killThread = false;
                     while (!killThread)
                     {
                         try
@@ -105,7 +105,7 @@ namespace LCToLVCSharp
                 killThread = true;
                 // Closing the pipe makes the blocking wait or read throw, which returns control to
                 // the loop so it sees killThread and exits.
-                server.Close();
+                server?.Close();
             }
         }
 
