@@ -154,7 +154,7 @@ namespace LCToLVCSharp
                             }
                             // The length prefix counts UTF-16 characters, not bytes, so the
                             // payload is read as twice that many bytes. If the pipe ends early,
-                            // the string is built from whatever bytes arrived.
+                            // the read throws and the partial message is dropped.
                             string msg = System.Text.Encoding.Unicode.GetString(ReadPipeBytes(reader, byteCount * 2));
                             // Set before the handler runs so the loop stops reading until
                             // iViewSysAPIRespW clears it; each request gets exactly one reply
@@ -178,7 +178,7 @@ namespace LCToLVCSharp
                 }
             }
         }
-        // Reads up to count bytes, growing the buffer only as data arrives
+        // Reads count bytes, growing the buffer only as data arrives
         private static byte[] ReadPipeBytes(BinaryReader reader, int count)
         {
             using (MemoryStream buffer = new MemoryStream())
@@ -191,7 +191,7 @@ namespace LCToLVCSharp
                     int read = reader.Read(chunk, 0, (int)Math.Min(chunk.Length, count - buffer.Length));
                     if (read == 0)
                     {
-                        break;
+                        throw new EndOfStreamException("Pipe ended after " + buffer.Length + " of " + count + " bytes");
                     }
                     buffer.Write(chunk, 0, read);
                 }
