@@ -144,18 +144,18 @@ namespace LCToLVCSharp
                         // because the payload is decoded as Unicode explicitly.
                         using (BinaryReader reader = new BinaryReader(server, System.Text.Encoding.Default, true))
                         {
-                            Int32 byteCount = reader.ReadInt32();
+                            Int32 charCount = reader.ReadInt32();
                             // A negative count, or one whose doubled byte length would overflow
                             // Int32, is rejected; the exception ends this connection and the outer
                             // loop opens a fresh pipe.
-                            if (byteCount < 0 || byteCount > Int32.MaxValue / 2)
+                            if (charCount < 0 || charCount > Int32.MaxValue / 2)
                             {
-                                throw new InvalidDataException("Invalid message length " + byteCount);
+                                throw new InvalidDataException("Invalid message length " + charCount);
                             }
                             // The length prefix counts UTF-16 characters, not bytes, so the
                             // payload is read as twice that many bytes. If the pipe ends early,
                             // the read throws and the partial message is dropped.
-                            string msg = System.Text.Encoding.Unicode.GetString(ReadPipeBytes(reader, byteCount * 2));
+                            string msg = System.Text.Encoding.Unicode.GetString(ReadPipeBytes(reader, charCount * 2));
                             // Set before the handler runs so the loop stops reading until
                             // iViewSysAPIRespW clears it; each request gets exactly one reply
                             // before the next is read.
