@@ -1,10 +1,8 @@
 using System;
 using System.Text;
 using System.Threading.Tasks;
-using System.Net.Sockets;
 using System.IO;
 using System.Windows.Forms;
-using System.Collections.Concurrent;
 using System.IO.Pipes;
 
 namespace LCToLVCSharp
