@@ -112,7 +112,7 @@ namespace LCToLVCSharp
             bool retval = false;
             try
             {
-                server.WaitForConnection();
+                pipeServer.WaitForConnection();
                 retval = true;
             }
             catch (Exception ex)
